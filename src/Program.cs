@@ -95,10 +95,11 @@ namespace CalibFromSettings
         }
 
         /// <summary>
-        /// Carries out the operations that ExitCleanly() does
+        /// Logs the error message with its code, then carries out the operations that ExitCleanly() does
         /// </summary>
         private static void ExitWithErrorMessage(string errorMessageLog, int errorCode)
         {
+            AppendLineToLog(errorMessageLog + " (error code " + errorCode + ")");
             ExitCleanly();
         }
 
