@@ -176,8 +176,9 @@ namespace CalibFromSettings
                 Environment.Exit(-1);
             }
 
-            // The width is read as four characters, most significant first, so "1280" gives
-            // posB0='1', posB1='2', posB2='8', posB3='0'.
+            // The width is read as its four digits, zero-padded, most significant first, so 1280
+            // gives posB0='1', posB1='2', posB2='8', posB3='0' and 800 gives '0', '8', '0', '0'.
+            widthStr = widthNum.ToString("D4", CultureInfo.InvariantCulture);
             char posB3 = widthStr[3];
             char posB2 = widthStr[2];
             char posB1 = widthStr[1];
