@@ -240,7 +240,7 @@ namespace CalibFromSettings
             // wait 0.5 sec so that the connection is created
             Thread.Sleep(500);
 
-            // Exceptions from sending are swallowed so the port is still closed and the exit is
+            // Exceptions from sending are logged and the port is still closed and the exit is
             // logged.
             try
             {
@@ -252,8 +252,10 @@ namespace CalibFromSettings
                 serialPort.WriteArrayToSerialPort(requestROIStart);
                 serialPort.StopListeningForPayload();
             }
-            catch (Exception)
-            { }
+            catch (Exception e)
+            {
+                AppendLineToLog("Error when trying to send to the Serial Port " + portName + ": " + e.Message);
+            }
 
             ExitCleanly();
         }
