@@ -73,8 +73,13 @@ namespace ObvolixSerialPort
             AppendLineToLog("Sent to the serial port: " + Encoding.ASCII.GetString(data));
         }
 
+        /// <summary>
+        /// Ends the listening thread if it still runs, so it reads no closed port, then closes the port.
+        /// </summary>
         public void Close()
         {
+            if (listening)
+                StopListeningForPayload();
             serialPort.Close();
         }
 
@@ -85,8 +90,10 @@ namespace ObvolixSerialPort
             {
                 try
                 {
+                    // Read returns 0 only when the device has hung up: there is no payload to log.
                     int count = serialPort.Read(buffer, 0, buffer.Length);
-                    AppendLineToLog("Payload received: " + Encoding.ASCII.GetString(buffer, 0, count));
+                    if (count > 0)
+                        AppendLineToLog("Payload received: " + Encoding.ASCII.GetString(buffer, 0, count));
                 }
                 catch (TimeoutException)
                 { }
