@@ -157,8 +157,9 @@ namespace CalibFromSettings
 
             // width - 400 to 1280
             string widthStr = args[0];
-            // Throws if the argument is not an integer, before any log file exists.
-            int widthNum = Convert.ToInt32(widthStr);
+            // A width that is not an integer reads as 0, so it gets the out-of-range message below.
+            int widthNum;
+            int.TryParse(widthStr, out widthNum);
             // mode - 0 or 1
             string modeStr = args[1];
 

@@ -74,6 +74,7 @@ namespace CalibFromSettings.Tests
         [Theory]
         [InlineData("1280")]
         [InlineData("1281 0")]
+        [InlineData("abc 0")]
         [InlineData("1280 2")]
         public void WrongArgumentsShowAnErrorBoxAndExitMinusOne(string args)
         {
