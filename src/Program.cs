@@ -22,7 +22,7 @@ namespace CalibFromSettings
         private static readonly int obvolixVisionTimeout = 90 * 1000;   // msecs
         private static readonly string messageBoxTitle = "Obvolix ROI Calibration";
 
-        const string fileNamePart1 = "calib_from_settings";
+        const string logFileNameWithoutExtension = "calib_from_settings";
         private static string logFilePath;
 
         public static ObvolixSerialPort.ObvolixSerialPort serialPort;
@@ -205,8 +205,8 @@ namespace CalibFromSettings
             requestROIStart[10] = 68;
 
             // builds log file path and name
-            // fileName1 was set as constant
-            logFilePath = fileNamePart1 + ".txt";
+            // logFileNameWithoutExtension was set as constant
+            logFilePath = logFileNameWithoutExtension + ".txt";
 
             // The log path must be set before this first log call, since it deletes and then
             // writes logFilePath.
